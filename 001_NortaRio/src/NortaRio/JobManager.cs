@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Xml;             // XML
 using System.IO;              // FileInfo
 
@@ -91,7 +92,7 @@ namespace NortaRio
         /// <param name="sFile"></param>
         /// <returns></returns>
         [DllImport("PTJobManager.dll", CharSet = CharSet.Unicode)]
-        public static extern uint JM_GetStatusFile([MarshalAs(UnmanagedType.LPWStr)]string sFile);
+        public static extern uint JM_GetStatusFile([MarshalAs(UnmanagedType.LPWStr)]StringBuilder sFile);
 
         /// <summary>
         /// Create a new job in the print queue
@@ -319,7 +320,10 @@ namespace NortaRio
         public uint GetStatusFile(ref string sFile)
         {
            UInt32 dwResult;
-           dwResult = (uint)JM_GetStatusFile(sFile);
+           // The native side fills a buffer of MAX_PATH characters, copied back into sFile.
+           StringBuilder sbFile = new StringBuilder(260);
+           dwResult = (uint)JM_GetStatusFile(sbFile);
+           sFile = sbFile.ToString();
            return dwResult;
         }
 
@@ -523,4 +527,66 @@ namespace NortaRio
             return dwRet;
         }
     }//END OF JobManager
+
+    public enum RobotTypes
+    {
+        ROBOT_DISCPUBLISHER = 0,
+        ROBOT_DISCPUBLISHERII = 1,
+        ROBOT_DISCPUBLISHERPRO = 2,
+        ROBOT_COMPOSERMAX = 3,
+        ROBOT_RACKMOUNT_DPII = 4,
+        ROBOT_DISCPUBLISHER_XRP = 5,
+        ROBOT_DISCPUBLISHER_SE = 6,
+    }
+
+    /// <summary>
+    /// Values are single bits, so several events can be combined into one mask.
+    /// </summary>
+    public enum StatusEvents : int 
+    { 
+        EVENT_NONE = 0,
+        EVENT_BINLOW =  1,
+        EVENT_COLORCARTLOW = 2,
+        EVENT_BLACKCARTLOW = 4,
+        EVENT_SYSTEMERROR = 8
+    };
+
+    enum MessageTypes : int
+    {
+        MSG_ABORTJOB = 0,
+        MSG_ROBOTACTION = 1,
+        MSG_UPDATESOFTWARE = 2,
+        MSG_GENERATEREPORT = 3,
+        MSG_NONE = 99,
+    }
+
+    enum EventIds
+    {
+        LOGEVENT_MAINTHREAD = 1
+    }
+
+    enum EN_API_RC
+    {
+        RC_Success = 0
+    }
+
+    enum REMO_ROBOT_OPTION
+    {
+        ROBOT_KIOSKMODE = 1
+    }
+
+    enum REMO_ERROR_CODE
+    {
+        SYSTEM_NOTRESPONDING = 15
+    }
+
+    enum REMO_BIN_TYPE
+    {
+        BIN_IN = 1
+    }
+
+    enum PRINTER_FAMILY
+    {
+        PRINTER_FAMILY_ZEBRA = 1
+    }
 }//END OF NAMESPACE NortaRio

@@ -61,7 +61,7 @@ namespace NortaRio
                 trace.TraceEvent(TraceEventType.Information, (int)(EventIds.LOGEVENT_MAINTHREAD),
                     "Message to abort job " + myMessage.dwParam.ToString() + " discovered");
                 
-                myJobManager.CancelJob(myMessage.dwParam);
+                myJobManager.CancelJob(dwRobotID, myMessage.dwParam);
 
                 //Added 4.0.10.1051 Adding custom TraceListeners and TraceSources
                 trace.TraceEvent(TraceEventType.Information, (int)(EventIds.LOGEVENT_MAINTHREAD),

@@ -342,7 +342,7 @@ namespace NortaRio
                 {
                     //Added 4.0.10.1051 Adding custom TraceListeners and TraceSources
                     trace.TraceEvent(TraceEventType.Information, (int)(EventIds.LOGEVENT_MAINTHREAD), "Setting Non Kiosk Mode");
-                    myJobManager.SetRobotOptions(dwRobotID, (uint)REMO_ROBOT_OPTION.ROBOT_KIOSKMODE);
+                    myJobManager.SetRobotOptions(dwRobotID, 0);
                 }
             }
 

@@ -24,9 +24,9 @@ namespace NortaRio
         }
         /// <summary>
         /// The counter resets when the calendar date advances, and Today starts as
-        /// DateTime.MinValue so the first call resets. The test is &gt;, so one mail above the cap
-        /// goes out. For example, with nUsers = 2 the 21st mail is sent and the 22nd is dropped.
-        /// nUsers of 0 still allows one mail per day.
+        /// DateTime.MinValue so the first call resets. The test is &gt;=, so no mail above the cap
+        /// goes out. For example, with nUsers = 2 the 20th mail is sent and the 21st is dropped.
+        /// nUsers of 0 allows no mail.
         /// </summary>
         public void SendEmail(string sTo, string sSubject, string sBody, int nUsers)
         {
@@ -37,7 +37,7 @@ namespace NortaRio
                 nEmailsToday = 0; 
                 Today = Now; 
             }
-            if (nEmailsToday > (nUsers * nEmailsLimitPerUser))
+            if (nEmailsToday >= (nUsers * nEmailsLimitPerUser))
             {
                 trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, "Exceeded Daily Email Limit: " + (nUsers * nEmailsLimitPerUser) );
                 return; 

@@ -106,6 +106,39 @@ namespace NortaRio
                 System.IO.File.Copy(sFile, folderName + @"\exceptionsettings.txt", true);
             }
 
+            string xmlPath = SettingsPath + @"\Status\PTP_Status.xml";
+            FileInfo fileInfo = new FileInfo(xmlPath);
+
+            if ((fileInfo != null) && (fileInfo.Exists))
+            {
+                // Overwrite is true so a reused crash folder does not make the copy throw.
+                File.Copy(xmlPath, folderName + @"\PTP_Status.xml", true);
+            }
+
+            xmlPath = SettingsPath + @"\Log\PTP_Log.txt";
+            fileInfo = new FileInfo(xmlPath);
+
+            if ((fileInfo != null) && (fileInfo.Exists))
+            {
+                File.Copy(xmlPath, folderName + @"\PTP_Log.txt", true);
+            }
+
+            xmlPath = SettingsPath + @"\Log\PTPService.log";
+            fileInfo = new FileInfo(xmlPath);
+
+            if ((fileInfo != null) && (fileInfo.Exists))
+            {
+                File.Copy(xmlPath, folderName + @"\PTPService.log", true);
+            }
+
+            xmlPath = SettingsPath + @"\Status\PTP_CompletedJobs.xml";
+            fileInfo = new FileInfo(xmlPath);
+
+            if ((fileInfo != null) && (fileInfo.Exists))
+            {
+                File.Copy(xmlPath, folderName + @"\PTP_CompletedJobs.xml", true);
+            }
+
             // GetTempPath ends with a backslash, which is why "PT\" is appended with no separator.
             // The temp folder belongs to the account the service runs under.
             string sTempFolder = System.IO.Path.GetTempPath();
@@ -136,6 +169,27 @@ namespace NortaRio
                 if (info != null && info.Exists)
                 {
                     System.IO.File.Copy(sFile, folderName + @"\binstatus.xml", true);
+                }
+
+                xmlPath = sTempFolder + @"PTP_RobotLogT.dbg";
+                fileInfo = new FileInfo(xmlPath);
+                if ((fileInfo != null) && (fileInfo.Exists))
+                {
+                    File.Copy(xmlPath, folderName + @"\PTP_RobotLogT.dbg", true);
+                }
+
+                xmlPath = sTempFolder + @"PTP_RobotLogD.dbg";
+                fileInfo = new FileInfo(xmlPath);
+                if ((fileInfo != null) && (fileInfo.Exists))
+                {
+                    File.Copy(xmlPath, folderName + @"\PTP_RobotLogD.dbg", true);
+                }
+
+                xmlPath = sTempFolder + @"PTP_JobProc.dbg";
+                fileInfo = new FileInfo(xmlPath);
+                if ((fileInfo != null) && (fileInfo.Exists))
+                {
+                    File.Copy(xmlPath, folderName + @"\PTP_JobProc.dbg", true);
                 }
             }
 
