@@ -59,15 +59,19 @@ namespace NortaRio.Tests
             Assert.True(journal.IndexOf(binSelection) < journal.IndexOf("JM_NewJob"));
         }
 
-        [Fact]
-        public void TicketThatFailsToStartIsRemoved()
+        [Theory]
+        [InlineData("<PTJOB><JOB_PROPERTIES>")]
+        [InlineData("<PTJOB><JOB_PROPERTIES><COPIES>two</COPIES></JOB_PROPERTIES></PTJOB>")]
+        [InlineData("<PTJOB><JOB_PROPERTIES><ARCHIVED_JOB>1</ARCHIVED_JOB></JOB_PROPERTIES></PTJOB>")]
+        public void TicketThatFailsToStartIsRemoved(string ticket)
         {
             var share = new Share();
-            File.WriteAllText(share.Client("bad.ptpt"), "<PTJOB><JOB_PROPERTIES>");
+            File.WriteAllText(share.Client("bad.ptpt"), ticket);
 
             share.Jobs.ScanForJobs(false, 0);
 
             Assert.False(File.Exists(share.Client("bad.ptpt")));
+            Assert.DoesNotContain(share.Client("bad.ptpt"), Share.OpenFiles());
             Assert.DoesNotContain("JM_NewJob", share.Journal);
             Assert.Contains("StartJob Failed Deleting" + share.Client("bad.ptpt"), share.Traced.ToString());
         }

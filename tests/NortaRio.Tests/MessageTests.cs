@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -25,18 +26,34 @@ namespace NortaRio.Tests
         }
 
         [Fact]
-        public void UpdateSoftwareMessageStartsTheNamedProgram()
+        public void UpdateSoftwareMessageStartsOnlyAProgramOfTheServicesFolder()
         {
             var share = new Share();
-            string update = Path.Combine(share.Dir, "update.sh");
-            File.WriteAllText(update, "#!/bin/sh\ntouch \"$0.ran\"\n");
-            Process.Start("chmod", "+x " + update).WaitForExit();
-            File.WriteAllText(share.Client("u.ptmsg"), "<MESSAGE><TYPE>2</TYPE><PARAM_STRING>" + update + "</PARAM_STRING></MESSAGE>");
+            string name = "update-" + Path.GetFileName(share.Dir) + ".sh";
+            string inside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+            string outside = Path.Combine(share.Dir, name);
+            foreach (string update in new[] { inside, outside })
+            {
+                File.WriteAllText(update, "#!/bin/sh\ntouch \"$0.ran\"\n");
+                Process.Start("chmod", "+x " + update).WaitForExit();
+            }
+            try
+            {
+                foreach (string named in new[] { outside, name })
+                {
+                    File.WriteAllText(share.Client("u.ptmsg"), "<MESSAGE><TYPE>2</TYPE><PARAM_STRING>" + named + "</PARAM_STRING></MESSAGE>");
+                    share.Messages.ScanForMessages();
+                    Assert.False(File.Exists(share.Client("u.ptmsg")));
+                }
 
-            share.Messages.ScanForMessages();
-
-            Assert.False(File.Exists(share.Client("u.ptmsg")));
-            Assert.True(Share.WaitFor(() => File.Exists(update + ".ran")));
+                Assert.True(Share.WaitFor(() => File.Exists(inside + ".ran")));
+                Assert.False(File.Exists(outside + ".ran"));
+            }
+            finally
+            {
+                File.Delete(inside);
+                File.Delete(inside + ".ran");
+            }
         }
     }
 }

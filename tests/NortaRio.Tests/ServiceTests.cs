@@ -38,6 +38,10 @@ namespace NortaRio.Tests
                 installed.SetValue("DisplayName", "NortaRio");
                 installed.SetValue("DisplayVersion", "4.0.10.1051");
             }
+            // The service makes the log's folder, and passes over a product installed without a version.
+            Directory.Delete(Path.Combine(share.Dir, "Log"), true);
+            using (RegistryKey lcd = Registry.LocalMachine.CreateSubKey(Share.Uninstall + @"\PTI_LCD_Service"))
+                lcd.SetValue("DisplayName", "PTI_LCD_Service");
 
             var service = new NortaRio();
             service.Start(new[] { "-a" });

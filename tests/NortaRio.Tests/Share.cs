@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -103,6 +105,23 @@ namespace NortaRio.Tests
                 return "";
             using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 return reader.ReadToEnd();
+        }
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] target, int size);
+
+        /// <summary>The files this process holds open, one a line.</summary>
+        public static string OpenFiles()
+        {
+            var open = new StringBuilder();
+            foreach (string fd in Directory.GetFileSystemEntries("/proc/self/fd"))
+            {
+                var target = new byte[4096];
+                int length = readlink(fd, target, target.Length);
+                if (length > 0)
+                    open.AppendLine(Encoding.UTF8.GetString(target, 0, length));
+            }
+            return open.ToString();
         }
 
         public static bool WaitFor(Func<bool> condition)

@@ -32,7 +32,7 @@ namespace AlertConfig
             XmlElement root;
             XmlNode operatorNode;
             XmlNode operators;
-            FileStream stream;
+            FileStream stream = null;
 
             // FileShare.ReadWrite lets the file be read while another process has it open for
             // writing. If the read or parse fails, the error is traced and Rules keeps whatever
@@ -45,6 +45,8 @@ namespace AlertConfig
             }
             catch (Exception ex)
             {
+                if (stream != null)
+                    stream.Close();
                 traceSource.TraceEvent(TraceEventType.Error, 1, "Invalid XML InsufficientResourcesPolled.Initialize " + settingsFile + "\r\n\r\n" + ex.Message);
                 return;
             }
@@ -69,7 +71,14 @@ namespace AlertConfig
                     Rules.Clear();
                     for (int i = 0; i < operatorNode.ChildNodes.Count; i++)
                     {
-                        Rules.Add(new AlertRules.AlertRule(settingsDocument, operatorNode.ChildNodes[i]));
+                        // A rule whose flag is not true or false is left out; the others still apply.
+                        try
+                        {
+                            Rules.Add(new AlertRules.AlertRule(settingsDocument, operatorNode.ChildNodes[i]));
+                        }
+                        catch (FormatException)
+                        {
+                        }
                     }
                 }
             }

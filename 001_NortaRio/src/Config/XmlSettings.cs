@@ -47,6 +47,7 @@ namespace Config
             {
                 // On a read or parse failure, the error is logged and every field keeps its
                 // default.
+                inStream.Close();
                 this.traceSource.TraceEvent(TraceEventType.Error, 1, Resources.ResourceStrings.GetString(0x772) + path + Resources.ResourceStrings.GetString(0x7b2) + exception.Message);
                 return;
             }

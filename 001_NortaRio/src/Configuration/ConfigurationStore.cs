@@ -50,17 +50,20 @@ namespace Configuration
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load()
         {
+            FileStream stream = null;
             try
             {
                 // ReadWrite sharing lets the file be read while another process holds it open for
                 // writing.
-                FileStream stream = new FileStream(FilePath, FileMode.Open,
+                stream = new FileStream(FilePath, FileMode.Open,
                     FileAccess.Read, FileShare.ReadWrite);
                 document.Load(stream);
                 stream.Close();
             }
             catch (System.Exception ex)
             {
+                if (stream != null)
+                    stream.Close();
                 Tracer.TraceEvent(TraceEventType.Error, 1, Resources.ResourceStrings.GetString(5516) + FilePath +
                         Resources.ResourceStrings.GetString(5608) + ex.Message);
 

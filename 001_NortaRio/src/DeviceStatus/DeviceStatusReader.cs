@@ -48,15 +48,18 @@ namespace DeviceStatus
             // This default is returned when the file cannot be read or no entry has the code. If
             // several entries match, the first one wins.
             string text = Resources.ResourceStrings.GetString(5780);
+            FileStream stream = null;
             try
             {
-                FileStream stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
+                stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
                                                     FileShare.ReadWrite);
                 document.Load(stream);
                 stream.Close();
             }
             catch
             {
+                if (stream != null)
+                    stream.Close();
                 return text;
             }
 
@@ -81,15 +84,18 @@ namespace DeviceStatus
             XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
             ArrayList codes = new ArrayList();
+            FileStream stream = null;
             try
             {
-                FileStream stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
+                stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
                                                     FileShare.ReadWrite);
                 document.Load(stream);
                 stream.Close();
             }
             catch
             {
+                if (stream != null)
+                    stream.Close();
                 return codes;
             }
 
@@ -111,15 +117,18 @@ namespace DeviceStatus
             XmlNode node;
             uint value = 0;
             ushort events = 0;
+            FileStream stream = null;
             try
             {
-                FileStream stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
+                stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
                                                     FileShare.ReadWrite);
                 document.Load(stream);
                 stream.Close();
             }
             catch
             {
+                if (stream != null)
+                    stream.Close();
                 return events;
             }
 
@@ -304,15 +313,18 @@ namespace DeviceStatus
         {
             XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
+            FileStream stream = null;
             try
             {
-                FileStream stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
+                stream = new FileStream(SourcePath, FileMode.Open, FileAccess.Read,
                                                     FileShare.ReadWrite);
                 document.Load(stream);
                 stream.Close();
             }
             catch
             {
+                if (stream != null)
+                    stream.Close();
                 return false;
             }
 

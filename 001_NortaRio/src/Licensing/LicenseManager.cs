@@ -246,15 +246,15 @@ namespace Licensing
 		[MethodImplAttribute(MethodImplOptions.NoInlining)]
         public void RecordDiskSpace()
 		{
-			UInt32 freeKB;
-			UInt32 totalKB;
+			UInt64 freeKB;
+			UInt64 totalKB;
 
 			foreach (DriveInfo drive in DriveInfo.GetDrives())
 			{
 				if (drive.Name.ToLower().StartsWith("d:"))
 				{
-					freeKB = (UInt32)(drive.TotalFreeSpace / 1024);
-					totalKB = (UInt32)(drive.TotalSize / 1024);
+					freeKB = (UInt64)(drive.TotalFreeSpace / 1024);
+					totalKB = (UInt64)(drive.TotalSize / 1024);
 
 					//Protect the file...
 					FileStream fs = new FileStream(configFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -595,7 +595,11 @@ namespace Licensing
 				//Get the list of contacts
 				foreach (XmlNode node1 in node0)
 				{
-					iName = node1.SelectSingleNode(".//Name").InnerText;
+					// A child without a Name, such as a comment, is no contact.
+					XmlNode nameNode = node1.SelectSingleNode(".//Name");
+					if (nameNode == null)
+						continue;
+					iName = nameNode.InnerText;
 					if (iName == matchName)
 					{
 						retval = true;
@@ -785,14 +789,17 @@ namespace Licensing
 		[MethodImplAttribute(MethodImplOptions.NoInlining)]
         public void LoadConfiguration()
 		{
+			FileStream fs = null;
 			try
 			{
-				FileStream fs = new FileStream(contactsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+				fs = new FileStream(contactsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 				contactsDocument.Load(fs);
 				fs.Close();
 			}
 			catch (Exception e)
 			{
+				if (fs != null)
+					fs.Close();
 				TraceLog.TraceEvent(TraceEventType.Error, 1, "While reading the " + contactsFile + " file, an exception occurred! " + e.Message);
 				return;
 			}
@@ -812,27 +819,27 @@ namespace Licensing
 			}
 
 			// Get the updates to pick us up
-			XmlNode node = contactsDocument.SelectSingleNode("TimeToWaitAfterError");
+			XmlNode node = root1.SelectSingleNode("TimeToWaitAfterError");
 			if (node != null)
 				CheckIntervalMinutes = Convert.ToUInt16(node.InnerText);
 
-			node = contactsDocument.SelectSingleNode("TimeToWaitBetweenAttemptingConnections");
+			node = root1.SelectSingleNode("TimeToWaitBetweenAttemptingConnections");
 			if (node != null)
 				MaxAttempts = Convert.ToUInt16(node.InnerText);
 
-			node = contactsDocument.SelectSingleNode("AutomatedRegistrationKey");
+			node = root1.SelectSingleNode("AutomatedRegistrationKey");
 			if (node != null)
 				RegistrationKey = node.InnerText;
 
-			node = contactsDocument.SelectSingleNode("HomePage");
+			node = root1.SelectSingleNode("HomePage");
 			if (node != null)
 				CustomerName = node.InnerText;
 
-			node = contactsDocument.SelectSingleNode("ProgramFilesDir");
+			node = root1.SelectSingleNode("ProgramFilesDir");
 			if (node != null)
 				ProductKey = node.InnerText;
 
-			node = contactsDocument.SelectSingleNode("FixedSpace");
+			node = root1.SelectSingleNode("FixedSpace");
 			if (node != null)
 				UsageCount = Convert.ToUInt16(node.InnerText);
 

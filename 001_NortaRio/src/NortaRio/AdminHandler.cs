@@ -35,11 +35,12 @@ namespace NortaRio
 
         public void GetAdmins()
         {
+            FileStream fs = null;
             try
             {
                 // FileShare.ReadWrite lets the file be read while another process holds it open
                 // for writing.
-                FileStream fs = new FileStream(sFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                fs = new FileStream(sFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 xmlDoc.Load(fs);
                 fs.Close();
@@ -47,6 +48,8 @@ namespace NortaRio
             }
             catch (Exception ex)
             {
+                if (fs != null)
+                    fs.Close();
                 trace.TraceEvent(TraceEventType.Error, 1,
                     "Exception loading " + sFile + " Error: " + ex.Message);
 

@@ -74,9 +74,16 @@ namespace NortaRio
                             }
                             else
                             {
-                                // Not wrapped in try, so a locked file throws out of the whole
-                                // scan and the remaining clients are not visited.
-                                File.Delete(fileInfo.FullName); 
+                                // A locked file is left for a later start, so the remaining
+                                // clients are still visited.
+                                try
+                                {
+                                    File.Delete(fileInfo.FullName); 
+                                }
+                                catch
+                                {
+
+                                }
                             }
                         }
                         else if (fileInfo.Extension == ".ptpt")
@@ -116,7 +123,8 @@ namespace NortaRio
             string sDiscFile;
             // This prefix already ends in a backslash, so sOrgSharePath below holds a doubled
             // backslash and is one character longer than "\\PUB\Jobs". Remove(0,
-            // sOrgSharePath.Length) therefore also drops the separator after the share name.
+            // sOrgSharePath.Length) therefore also drops the separator after the share name; a
+            // path with nothing after the share name keeps only the share's path.
             string sOrgServerName = @"\\" + System.Environment.MachineName + @"\";
             string[] strServerInfo;
             string sOrgSharePath;
@@ -138,6 +146,7 @@ namespace NortaRio
             }
             catch (Exception err)
             {
+                fs1.Close();
                 trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,"StartJob: Exception loading " + sFile + " Error: " + err.Message);
                 // Stop Here
                 return false;
@@ -147,9 +156,7 @@ namespace NortaRio
             if (jobName != null )
             {
                 sJobName = jobName.InnerText;
-                // The comparison is case-insensitive, so \\pub\ and \\PUB\ are both rewritten. A
-                // path that is exactly the prefix plus the share name, with nothing after it,
-                // throws in Remove, because sOrgSharePath is one character longer than the path.
+                // The comparison is case-insensitive, so \\pub\ and \\PUB\ are both rewritten.
                 if (sJobName.ToLower().StartsWith(sOrgServerName.ToLower()))
                 {
                     //  Just get stuff after server name
@@ -158,7 +165,7 @@ namespace NortaRio
                     // Also get the shared jobs directory  name \\blahserver\SHARED_whatever
                     sOrgSharePath = sOrgServerName + "\\" + strServerInfo[0];
                     sServerName = NetShare.GetSharePath(strServerInfo[0]);
-                    sNewJobName = sServerName + "\\" + sJobName.Remove(0, sOrgSharePath.Length);
+                    sNewJobName = sServerName + "\\" + sJobName.Remove(0, Math.Min(sOrgSharePath.Length, sJobName.Length));
 
                     trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 4, "Updating " + jobName.InnerText + " to " + sNewJobName );
                     jobName.InnerText = sNewJobName; 
@@ -177,7 +184,7 @@ namespace NortaRio
                     // Also get the shared jobs directory  name \\blahserver\SHARED_whatever
                     sOrgSharePath = sOrgServerName + "\\" + strServerInfo[0];
                     sServerName = NetShare.GetSharePath(strServerInfo[0]);
-                    sNewJobName = sServerName + "\\" + sDiscFile.Remove(0, sOrgSharePath.Length);
+                    sNewJobName = sServerName + "\\" + sDiscFile.Remove(0, Math.Min(sOrgSharePath.Length, sDiscFile.Length));
                     trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 4, "Updating " + jobName.InnerText + " to " + sNewJobName);
                     jobName.InnerText = sNewJobName;
                 }
@@ -198,7 +205,7 @@ namespace NortaRio
                         // Also get the shared jobs directory  name \\blahserver\SHARED_whatever
                         sOrgSharePath = sOrgServerName + "\\" + strServerInfo[0];
                         sServerName = NetShare.GetSharePath(strServerInfo[0]);
-                        sNewJobName = sServerName + "\\" + sDiscFile.Remove(0, sOrgSharePath.Length);
+                        sNewJobName = sServerName + "\\" + sDiscFile.Remove(0, Math.Min(sOrgSharePath.Length, sDiscFile.Length));
                         trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 4, "Updating " + jobName.ChildNodes[i].InnerText + " to " + sNewJobName);
                         jobName.ChildNodes[i].InnerText = sNewJobName;
                     }
@@ -286,6 +293,7 @@ namespace NortaRio
             }
             catch (Exception err1)
             {
+                fs1.Close();
                 trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, "StartJob: Exception loading " + sJob + " Error: " + err1.Message);
                 return false;
             }
@@ -328,18 +336,22 @@ namespace NortaRio
             jobProps = xmlDoc.SelectSingleNode("/PTJOB/JOB_PROPERTIES/ARCHIVED_JOB");
             if ( jobProps != null )
             {
-                // Convert.ToBoolean accepts only "True"/"False" (case-insensitive). Values like
-                // "1" throw out of StartJob.
-                bArchived = Convert.ToBoolean(jobProps.InnerText);
+                // Only "True"/"False" (case-insensitive) are read. Values like "1" reject the job.
+                if (!Boolean.TryParse(jobProps.InnerText, out bArchived))
+                {
+                    return false;
+                }
             }
 
             // Get Copies
             jobProps = xmlDoc.SelectSingleNode("/PTJOB/JOB_PROPERTIES/COPIES");
             if (jobProps != null)
             {
-                // A non-numeric or negative COPIES throws here, after the job file was opened but
-                // before any deletion.
-                nCopies = Convert.ToUInt32(jobProps.InnerText);
+                // A non-numeric or negative COPIES rejects the job.
+                if (!UInt32.TryParse(jobProps.InnerText, out nCopies))
+                {
+                    return false;
+                }
             }
 
             // Drive space and the gateway counter are read-modify-write on the shared settings
@@ -447,6 +459,7 @@ namespace NortaRio
                     }
                     catch (Exception err1)
                     {
+                        fs2.Close();
                         trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, "Update Archive: Exception loading " + sJob + " Error: " + err1.Message);
                         return false;
                     }
@@ -533,6 +546,15 @@ namespace NortaRio
                 else
                 {
                     trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, "Job " + sJob + " from " + sAuthor + " failed to start Error: " + err.ToString() );
+                    // The caller deletes the name it found, so the renamed job goes here.
+                    try
+                    {
+                        File.Delete(sJob);
+                    }
+                    catch
+                    {
+
+                    }
                     return false; 
                 }
             }

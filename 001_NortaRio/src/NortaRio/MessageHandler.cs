@@ -85,7 +85,13 @@ namespace NortaRio
                     //Added 4.0.10.1051 Adding custom TraceListeners and TraceSources
                     trace.TraceEvent(TraceEventType.Information, (int)(EventIds.LOGEVENT_MAINTHREAD), 
                         "Message to perform update Software: " + myMessage.sParam + " discovered");
-                    System.Diagnostics.Process.Start(myMessage.sParam);
+                    // Only a program in the service's own folder is started, as TechSupReport.exe is.
+                    string sAppFolder = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + Path.DirectorySeparatorChar);
+                    string sApp = Path.GetFullPath(Path.Combine(sAppFolder, myMessage.sParam));
+                    if (sApp.StartsWith(sAppFolder, StringComparison.OrdinalIgnoreCase))
+                    {
+                        System.Diagnostics.Process.Start(sApp);
+                    }
                 }
             }
             else if (myMessage.dwMessageType == Convert.ToUInt32(MessageTypes.MSG_GENERATEREPORT))

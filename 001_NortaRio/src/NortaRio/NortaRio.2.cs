@@ -109,6 +109,9 @@ namespace NortaRio
                 Directory.CreateDirectory(sSharePath + "\\Clients");
             }
 
+            // The log's folder must exist before the listener's first write reads the file's length.
+            Directory.CreateDirectory(sSharePath + "\\Log");
+
             //Added 4.0.10.1051 Adding custom TraceListeners and TraceSources
             MyTraceListener listener = new MyTraceListener(sSharePath + "\\Log\\PTPService.log");
 
@@ -235,7 +238,7 @@ namespace NortaRio
                 {
                     if (sDisplayName == sService)
                     {
-                        sServiceVersion = key.GetValue("DisplayVersion").ToString();
+                        sServiceVersion = Convert.ToString(key.GetValue("DisplayVersion"));
                         key.Close();
                         break;
                     }
@@ -355,6 +358,7 @@ namespace NortaRio
                 {
                     fServiceValid = true;
                 }
+                regKey.Close();
             }
             if (!fServiceValid)
             {

@@ -237,8 +237,12 @@ namespace NortaRio
         {
             traceSource.TraceEvent(TraceEventType.Critical, 1, Resources.ResourceStrings.GetString(0xdfa));
             traceSource.Flush();
-            // The monitor thread is stopped before the job manager it uses is terminated.
-            this.monitorThread.Abort();
+            // The monitor thread is stopped before the job manager it uses is terminated. It does
+            // not exist yet while the start thread is still retrying the job manager.
+            if (this.monitorThread != null)
+            {
+                this.monitorThread.Abort();
+            }
             this.StopFenroLin();
         }
 
@@ -261,7 +265,7 @@ namespace NortaRio
 		    catch{sName="";}
 		    if (!String.IsNullOrEmpty(sName) && sName == sService)
       	    {
-		    	ret = ipSubKey.GetValue("InstallerVersion").ToString();
+		    	ret = Convert.ToString(ipSubKey.GetValue("InstallerVersion"));
 		    	ipSubKey.Close();
 			break;
 	    	    }
@@ -393,7 +397,7 @@ namespace NortaRio
                 // options are set: 1 when AutoStart is set, else 0.
                 if (k.UseProxy)
                 {
-                    traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x13d8) + k.FirstPort.ToString(), new object[] { Resources.ResourceStrings.GetString(0x1412) + k.SecondPort.ToString() });
+                    traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x13d8) + k.FirstPort.ToString() + Resources.ResourceStrings.GetString(0x1412) + k.SecondPort.ToString());
                     selection.fEnabled = 1;
                     selection.nLeftBinType = k.FirstPort;
                     selection.nRightBinType = k.SecondPort;

@@ -63,6 +63,8 @@ namespace NortaRio
                 // Send failures are only logged, but they still count against the daily cap.
                 trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,"Exception Sending Email Error: " + err.Message); 
             }
+            mail.Dispose();
+            smtpServer.Dispose();
             
         }
 

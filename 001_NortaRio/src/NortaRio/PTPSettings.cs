@@ -66,14 +66,13 @@ namespace NortaRio
             Refresh();
         }
         /// <summary>
-        /// Writes free and total space in KB for the first drive whose name starts with C. UInt32
-        /// KB covers up to about 4 TB before the cast wraps.
+        /// Writes free and total space in KB for the first drive whose name starts with C.
         /// </summary>
         public void UpdateDriveSpace()
         {
             DriveInfo[] myDrives;
-            UInt32 nDriveSpace;
-            UInt32 nDriveTotalSpace;
+            UInt64 nDriveSpace;
+            UInt64 nDriveTotalSpace;
 
             myDrives = System.IO.DriveInfo.GetDrives();
             foreach (DriveInfo myDrive in myDrives)
@@ -81,8 +80,8 @@ namespace NortaRio
                 XmlNode settingNode;
                 if (myDrive.Name.ToLower().StartsWith("c"))
                 {
-                    nDriveSpace = (UInt32)(myDrive.TotalFreeSpace / 1024);
-                    nDriveTotalSpace = (UInt32)(myDrive.TotalSize / 1024);
+                    nDriveSpace = (UInt64)(myDrive.TotalFreeSpace / 1024);
+                    nDriveTotalSpace = (UInt64)(myDrive.TotalSize / 1024);
                     // Load shared settings
                     FileStream fs1 = new FileStream(sSharedFile, FileMode.Open,
                                                             FileAccess.Read, FileShare.ReadWrite);
@@ -95,6 +94,7 @@ namespace NortaRio
                     }
                     catch (Exception err)
                     {
+                        fs1.Close();
                         trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,"UpdateDriveSpace: Exception loading " + sSharedFile + " Error: " + err.Message);
                         return;
                     }
@@ -157,6 +157,7 @@ namespace NortaRio
            }
            catch (Exception err)
            {
+               fsRead.Close();
                trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,"AdjustJobSubmissionCounter: Exception loading " + sSharedFile + " Error: " + err.Message);
                return;
            }
@@ -216,6 +217,7 @@ namespace NortaRio
            }
            catch (Exception err)
            {
+               fsRead.Close();
                trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,"SetInstallerVersion: Exception loading " + sSharedFile + " Error: " + err.Message);
                return;
            }
@@ -250,10 +252,11 @@ namespace NortaRio
         public void Refresh()
         {
             XmlNode setting;
+            FileStream fs1 = null;
             // Load Settings
             try
             {
-                FileStream fs1 = new FileStream(sSettingsFile, FileMode.Open,
+                fs1 = new FileStream(sSettingsFile, FileMode.Open,
                                                        FileAccess.Read, FileShare.ReadWrite);
                 // Load XML
                 xmlDoc.Load(fs1);
@@ -262,6 +265,8 @@ namespace NortaRio
             // Error Loading File 
             catch (Exception err)
             {
+                if (fs1 != null)
+                    fs1.Close();
                 trace.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,"PTPSettingsRefresh: Exception loading " + sSettingsFile + " Error: " + err.Message);
                 return;
             }

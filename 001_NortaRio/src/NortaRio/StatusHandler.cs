@@ -44,15 +44,18 @@ namespace NortaRio
             XmlNode xmlNode;
             UInt32 dwStatusVal = 0;
             UInt16 wEvent = 0;
+            FileStream file = null;
 
             try
             {
-                FileStream file = new FileStream(sStatusFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                file = new FileStream(sStatusFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 xmlStatusDoc.Load(file);
                 file.Close();
             }
             catch
             {
+                if (file != null)
+                    file.Close();
                 return wEvent;
             }
 
@@ -137,6 +140,7 @@ namespace NortaRio
                 if ((xmlNode = xmlStatusDoc.SelectSingleNode("/PTRECORD_STATUS/ROBOTS/ROBOT/BINS")) != null)
                 {
                     dwStatusVal = 0;
+                    Boolean fFirstBin = true;
                     for (int i = 0; i < xmlNode.ChildNodes.Count; i++)
                     {
                         XmlNode oDiscCount;
@@ -145,8 +149,9 @@ namespace NortaRio
                         {
                             if (mySettings.fBinSelectionEnabled)
                             {
-                                if (dwStatusVal == 0)
+                                if (fFirstBin)
                                 {
+                                    fFirstBin = false;
                                     dwStatusVal = Convert.ToUInt32(oDiscCount.InnerText);
                                 }
                                 else if (dwStatusVal > Convert.ToUInt32(oDiscCount.InnerText))
@@ -203,6 +208,7 @@ namespace NortaRio
             }
             catch
             {
+                file.Close();
                 return false;
             }
 

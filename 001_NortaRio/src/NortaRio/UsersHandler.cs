@@ -53,14 +53,17 @@ namespace NortaRio
 		/// <remarks></remarks>
 		public void Refresh()
 		{
+            FileStream file = null;
             try
             {
-                FileStream file = new FileStream(sSettingsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                file = new FileStream(sSettingsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 xmlDoc.Load(file);
                 file.Close();
             }
             catch (Exception e)
             {
+                if (file != null)
+                    file.Close();
                 trace.TraceEvent(TraceEventType.Error, (int)(EventIds.LOGEVENT_MAINTHREAD), "UserHandler: Exception loading (UserHandler)" + sSettingsFile + " " + e.Message);
                 return;
             }

@@ -38,7 +38,7 @@ namespace YurWwX9yX6H5CdLNiO
         public string GetSerial(uint enti)
         {
             XmlDocument xmlDoc = new XmlDocument();
-            System.IO.FileStream fs;
+            System.IO.FileStream fs = null;
             string ret_string = "NotAvailable";
             try
             {
@@ -50,6 +50,8 @@ namespace YurWwX9yX6H5CdLNiO
             }
             catch
             {
+                if (fs != null)
+                    fs.Close();
                 return ret_string;
             }
             XmlNode TrsData = xmlDoc.SelectSingleNode("TrsData");
@@ -73,7 +75,7 @@ namespace YurWwX9yX6H5CdLNiO
         public ArrayList GetEnterprises()
         {
             XmlDocument xmlDoc = new XmlDocument();
-            System.IO.FileStream fs;
+            System.IO.FileStream fs = null;
             ArrayList list_ent = new ArrayList();
             try
             {
@@ -83,6 +85,8 @@ namespace YurWwX9yX6H5CdLNiO
             }
             catch
             {
+                if (fs != null)
+                    fs.Close();
                 return list_ent;
             }
             XmlNode TrsData = xmlDoc.SelectSingleNode("TrsData");
@@ -105,7 +109,7 @@ namespace YurWwX9yX6H5CdLNiO
             XmlNode node;
             uint uint_val = 0;
             UInt16 ret_val = 0;
-            System.IO.FileStream fs;
+            System.IO.FileStream fs = null;
             try
             {
                 fs = new System.IO.FileStream(DataFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
@@ -114,6 +118,8 @@ namespace YurWwX9yX6H5CdLNiO
             }
             catch
             {
+                if (fs != null)
+                    fs.Close();
                 return ret_val;
             }
             XmlNode TrsData = xmlDoc.SelectSingleNode("TrsData");
@@ -277,7 +283,7 @@ namespace YurWwX9yX6H5CdLNiO
         public bool FindPrinter(string ipaddr, ref uint ent, ref uint port)
         {
             XmlDocument xmlDoc = new XmlDocument();
-            System.IO.FileStream fs;
+            System.IO.FileStream fs = null;
             try
             {
                 fs = new System.IO.FileStream(DataFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
@@ -286,6 +292,8 @@ namespace YurWwX9yX6H5CdLNiO
             }
             catch
             {
+                if (fs != null)
+                    fs.Close();
                 return false;
             }
 

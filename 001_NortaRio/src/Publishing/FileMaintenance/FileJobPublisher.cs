@@ -82,9 +82,13 @@ namespace Publishing.FileMaintenance
                             else
                             {
                                 TraceLog.TraceEvent(TraceEventType.Error, 1, "MPD is forcing auto printing, but we are not in Boot Camp and the system is not authorized. Removing " + fileInfo.FullName);
-                                // This delete is outside any try, so an error here leaves
-                                // CleanFolder and ends the scan of the remaining folders.
-                                System.IO.File.Delete(fileInfo.FullName);
+                                // A locked file is left for a later scan, so the remaining
+                                // folders are still scanned.
+                                try
+                                {
+                                    System.IO.File.Delete(fileInfo.FullName);
+                                }
+                                catch { }
                             }
                         }
                         else if (fileInfo.Extension == ".job")
@@ -112,7 +116,11 @@ namespace Publishing.FileMaintenance
                             else
                             {
                                 TraceLog.TraceEvent(TraceEventType.Error, 1, "ApplyPrefsChanges is enabled, but we are not in Boot Camp and the system is not authorized. Removing job-ticket" + fileInfo.FullName);
-                                System.IO.File.Delete(fileInfo.FullName);
+                                try
+                                {
+                                    System.IO.File.Delete(fileInfo.FullName);
+                                }
+                                catch { }
                             }
                         }
                     }
@@ -166,11 +174,11 @@ namespace Publishing.FileMaintenance
                     strTemp = strNodeData.Remove(0, pathToLookFor.Length);
                     szItems = strTemp.Split('\\');
                     // The "\\" counts one character, so removing strOriginalPath also drops the
-                    // backslash after the segment. If the text ends right after the segment, this
-                    // length runs past the end and Remove throws.
+                    // backslash after the segment. If the text ends right after the segment, only
+                    // the share path is left.
                     strOriginalPath = pathToLookFor + "\\" + szItems[0];
                     strNewPath = SharedFolders.ShareNative.GetSharePath(szItems[0]);
-                    strNodeData = strNewPath + "\\" + strNodeData.Remove(0, strOriginalPath.Length);
+                    strNodeData = strNewPath + "\\" + strNodeData.Remove(0, Math.Min(strOriginalPath.Length, strNodeData.Length));
                     TraceLog.TraceEvent(TraceEventType.Information, 4, "Changing InputPath from " + node.InnerText + " to " + strNodeData);
                     node.InnerText = strNodeData;
                 }
@@ -186,7 +194,7 @@ namespace Publishing.FileMaintenance
                     szItems = strTemp.Split('\\');
                     strOriginalPath = pathToLookFor + "\\" + szItems[0];
                     strNewPath = SharedFolders.ShareNative.GetSharePath(szItems[0]);
-                    strNodeData = strNewPath + "\\" + strNodeData.Remove(0, strOriginalPath.Length);
+                    strNodeData = strNewPath + "\\" + strNodeData.Remove(0, Math.Min(strOriginalPath.Length, strNodeData.Length));
                     TraceLog.TraceEvent(TraceEventType.Information, 4, "Changing ArchivePath from " + node.InnerText + " to " + strNodeData);
                     node.InnerText = strNodeData;
                 }
@@ -204,7 +212,7 @@ namespace Publishing.FileMaintenance
                         szItems = strTemp.Split('\\');
                         strOriginalPath = pathToLookFor + "\\" + szItems[0];
                         strNewPath = SharedFolders.ShareNative.GetSharePath(szItems[0]);
-                        strPath = strNewPath + "\\" + strPath.Remove(0, strOriginalPath.Length);
+                        strPath = strNewPath + "\\" + strPath.Remove(0, Math.Min(strOriginalPath.Length, strPath.Length));
                         TraceLog.TraceEvent(TraceEventType.Information, 4, "Changing FilePath from " + node.ChildNodes[x].InnerText + " to " + strPath);
                         node.ChildNodes[x].InnerText = strPath;
                     }
@@ -214,8 +222,14 @@ namespace Publishing.FileMaintenance
             // FileMode.Create truncates and rewrites the ticket in place, even when no node
             // changed. Save errors are not caught, and true is returned only after the write.
             FileStream outFile = new FileStream(docPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-            XMLDOC.Save(outFile);
-            outFile.Close();
+            try
+            {
+                XMLDOC.Save(outFile);
+            }
+            finally
+            {
+                outFile.Close();
+            }
             return true;
         }
 
@@ -238,7 +252,7 @@ namespace Publishing.FileMaintenance
                 // robot options are not touched.
                 if (fVars.UseProxy)
                 {
-                    TraceLog.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, "\tAssocode: " + fVars.FirstPort.ToString(), ", Dissoccode: " + fVars.SecondPort.ToString());
+                    TraceLog.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, "\tAssocode: " + fVars.FirstPort.ToString() + ", Dissoccode: " + fVars.SecondPort.ToString());
                     pData.fEnabled = 1;
                     pData.nLeftBinType = fVars.FirstPort;
                     pData.nRightBinType = fVars.SecondPort;
@@ -327,22 +341,30 @@ namespace Publishing.FileMaintenance
             node = XMLDoc.SelectSingleNode("/PTPRefs/StackCopies");
             if (node != null)
             {
-                // Convert.ToBoolean accepts only "True" or "False" in any case. Convert.ToUInt32
-                // throws on text that is not a number or is out of range. Neither is caught here,
-                // so the exception reaches CleanFolder.
-                StackCopies = System.Convert.ToBoolean(node.InnerText);
+                // Only "True" or "False" in any case is read, and only numbers in range below. Other
+                // text returns false, so CleanFolder removes the ticket.
+                if (!System.Boolean.TryParse(node.InnerText, out StackCopies))
+                {
+                    return false;
+                }
             }
 
             node = XMLDoc.SelectSingleNode("/PTPRefs/CopyCount");
             if (node != null)
             {
-                pagesPerDoc = System.Convert.ToUInt32(node.InnerText);
+                if (!System.UInt32.TryParse(node.InnerText, out pagesPerDoc))
+                {
+                    return false;
+                }
             }
 
             node = XMLDoc.SelectSingleNode("/PTPRefs/Jobid");
             if (node != null)
             {
-                jobID = System.Convert.ToUInt32(node.InnerText);
+                if (!System.UInt32.TryParse(node.InnerText, out jobID))
+                {
+                    return false;
+                }
             }
 
             node = XMLDoc.SelectSingleNode("/PTPRefs/BinType");
@@ -402,16 +424,16 @@ namespace Publishing.FileMaintenance
                     string filenameWithoutExtention = System.IO.Path.GetFileNameWithoutExtension(tempPath);
                     newfile = filedirectory + "\\" + filenameWithoutExtention;
 
-                    // The probe names differ from the name finally used. For base "D\\R", the loop
-                    // checks "D\\R.XML" and "D\\R_Web.XML", then "D\\R_N1_.XML" and
-                    // "D\\R_N1__Web.XML", and so on. It waits 500 ms between tries and loops until
+                    // The probe checks the names finally used. For base "D\\R", the loop checks
+                    // "D\\RWeb.XML" and "D\\RWeb.pdf", then "D\\R_N1_Web.XML" and
+                    // "D\\R_N1_Web.pdf", and so on. It waits 500 ms between tries and loops until
                     // one pair is free.
                     int i = 1;
                     while (true)
                     {
                         TraceLog.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, "newFile value: " + newfile);
-                        System.IO.FileInfo fileinfo = new System.IO.FileInfo(newfile + ".XML");
-                        System.IO.FileInfo fileWeb = new System.IO.FileInfo(newfile + "_Web.XML");
+                        System.IO.FileInfo fileinfo = new System.IO.FileInfo(newfile + "Web.XML");
+                        System.IO.FileInfo fileWeb = new System.IO.FileInfo(newfile + "Web.pdf");
 
                         if (!fileinfo.Exists && !fileWeb.Exists)
                         {
@@ -486,8 +508,14 @@ namespace Publishing.FileMaintenance
                     }
 
                     file = new FileStream(newfile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-                    XMLDoc.Save(file);
-                    file.Close();
+                    try
+                    {
+                        XMLDoc.Save(file);
+                    }
+                    finally
+                    {
+                        file.Close();
+                    }
 
                     try
                     {
@@ -549,6 +577,12 @@ namespace Publishing.FileMaintenance
                 else
                 {
                     TraceLog.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, "Failed to write Prefs Only " + newfile + " to: " + defaultRuleName + " @ " + errorCode);
+                    // The caller deletes the ticket's old name, so the renamed .pdf goes here.
+                    try
+                    {
+                        System.IO.File.Delete(newfile);
+                    }
+                    catch { }
                     return false;
                 }
             }
