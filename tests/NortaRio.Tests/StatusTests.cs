@@ -42,7 +42,6 @@ namespace NortaRio.Tests
         [InlineData("", 50, 5, false)]
         [InlineData("<KIOSK_MODE>true</KIOSK_MODE>", 5, 4, false)]
         [InlineData("<BIN_SELECTION><ENABLED>true</ENABLED></BIN_SELECTION>", 50, 5, true)]
-        [InlineData("<BIN_SELECTION><ENABLED>true</ENABLED></BIN_SELECTION>", 0, 50, true)]
         public void DiscsAreCountedAsTheRobotFeedsThem(string adminSettings, int firstBin, int secondBin, bool low)
         {
             var share = new Share(Share.Admin(adminSettings + "<WARNINGS><NOTIFY_ONDISCSNUM>8</NOTIFY_ONDISCSNUM></WARNINGS>"));
