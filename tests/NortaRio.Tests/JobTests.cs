@@ -22,7 +22,7 @@ namespace NortaRio.Tests
             var share = new Share();
             File.WriteAllText(share.Client("job.ptpt"), "<PTJOB><JOB_PROPERTIES><JOB_NAME>" + Unc + @"Clients\c1\job.ptpt</JOB_NAME></JOB_PROPERTIES>"
                 + "<PRINTING><FILE>" + Unc.ToLower() + "label.std</FILE></PRINTING><RECORDING><SOURCE><FILES><FILE>" + Unc + @"data\a.iso</FILE>"
-                + @"<FILE>\\elsewhere\share\b.wav</FILE></FILES></SOURCE></RECORDING></PTJOB>");
+                + @"<FILE>\\elsewhere\share\b.wav</FILE><FILE>" + Unc.TrimEnd('\\') + "</FILE></FILES></SOURCE></RECORDING></PTJOB>");
 
             share.Jobs.ScanForJobs(false, 0);
 
@@ -33,6 +33,7 @@ namespace NortaRio.Tests
             XmlNodeList files = job.SelectNodes("/PTJOB/RECORDING/SOURCE/FILES/FILE");
             Assert.Equal(share.Dir + @"\data\a.iso", files[0].InnerText);
             Assert.Equal(@"\\elsewhere\share\b.wav", files[1].InnerText);
+            Assert.Equal(share.Dir + @"\", files[2].InnerText);
             Assert.Contains("JM_NewJob(\"" + share.Client("job.ptpi") + "\", ", share.Journal);
         }
 
