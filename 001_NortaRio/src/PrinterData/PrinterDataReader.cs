@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.Xml;
-namespace YurWwX9yX6H5CdLNiO
+namespace PrinterData
 {
     /// <summary>
     /// Reads printer state from an XML file that is shared with another writer. It also keeps
