@@ -1,7 +1,7 @@
 using System;
 using System.Xml;
 using System.IO;
-using Alerts;
+using AlertMailing;
 using System.Diagnostics;
 
 namespace AlertConfig
@@ -14,11 +14,11 @@ namespace AlertConfig
     {
         string settingsFile;
         public System.Collections.ArrayList Rules;
-        public Alerts.AlertDispatcher Notifier;
+        public AlertMailing.AlertMailer Notifier;
         XmlDocument settingsDocument;
         TraceSource traceSource;
 
-        public AlertDispatcher(string settingsFolder, Alerts.AlertDispatcher notifier, TraceSource trace)
+        public AlertDispatcher(string settingsFolder, AlertMailing.AlertMailer notifier, TraceSource trace)
         {
             settingsFile = settingsFolder + "\\settingspolled.xml";
             Rules = new System.Collections.ArrayList();
@@ -94,7 +94,7 @@ namespace AlertConfig
                 if (rule.Matches(statusEvent))
                 {
                     if (rule.Enabled)
-                        Notifier.m1ahyAyJBF(rule.Message, subject, body, Rules.Count);
+                        Notifier.SendMail(rule.Address, subject, body, Rules.Count);
                 }
             }
         }

@@ -5,11 +5,11 @@ namespace AlertRules
 {
     /// <summary>
     /// One alert rule read from a child of the operator element. Its flags decide which status
-    /// events it accepts, and Message is what is handed to the notifier.
+    /// events it accepts, and Address is the recipient that the notifier mails.
     /// </summary>
     class AlertRule
     {
-        public string Message;
+        public string Address;
         public bool Enabled;
         public bool NotifyOnSystemError;
         public bool NotifyOnBinLow;
@@ -26,7 +26,7 @@ namespace AlertRules
         ****************************************************************************/
         public AlertRule()
         {
-            Message = "";
+            Address = "";
             Enabled = false;
             NotifyOnSystemError = false;
             NotifyOnBinLow = false;
@@ -68,7 +68,7 @@ namespace AlertRules
             // field at "" or false.
             document = doc;
             ruleNode = node;
-            Message = "";
+            Address = "";
             Enabled = false;
             NotifyOnSystemError = false;
             NotifyOnBinLow = false;
@@ -92,7 +92,7 @@ namespace AlertRules
             {
                 node = ruleNode.SelectSingleNode("recipients");
                 if (node != null)
-                    Message = node.InnerText;
+                    Address = node.InnerText;
 
                 // The text of broadcastinprogress sets Enabled. When it is false, Matches rejects
                 // every event whatever the other flags say.

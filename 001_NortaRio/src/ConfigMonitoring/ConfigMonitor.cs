@@ -75,7 +75,7 @@ namespace ConfigMonitoring
                     entries.Clear();
                     for (int i = 0; i < listNode.ChildNodes.Count; i++)
                     {
-                        entries.Add(new WtqygTIMxqtupbo6jl.ConfigEntry(document,
+                        entries.Add(new AlertRules.ConfigEntry(document,
                             listNode.ChildNodes[i]));
                     }
                 }
@@ -89,7 +89,7 @@ namespace ConfigMonitoring
             // without restarting the service.
             Load();
 
-            foreach (WtqygTIMxqtupbo6jl.ConfigEntry entry in entries)
+            foreach (AlertRules.ConfigEntry entry in entries)
             {
                 // A recipient gets a message only if it is enabled and handles this status.
                 if (entry.HandlesEvent(status) && entry.Enabled)

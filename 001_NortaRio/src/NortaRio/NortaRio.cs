@@ -4,7 +4,7 @@ namespace NortaRio
     using DeviceStatus;
     using JobProcessing;
     using Configuration2;
-    using Alerts;
+    using AlertMailing;
     using System;
     using System.Collections;
     using System.ComponentModel;
@@ -28,7 +28,7 @@ namespace NortaRio
         private IContainer components = null;
 
         private Thread monitorThread;
-        private Alerts.AlertDispatcher alertDispatcher;
+        private AlertMailing.AlertMailer alertMailer;
         public string sSharePath;
         public string sStatusFile;
         private Licensing.LicenseManager licenseManager;
@@ -298,10 +298,10 @@ namespace NortaRio
                 traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0xfb6));
                 break;
             }
-            // The licence manager must exist before the alert dispatcher, which receives it. It
+            // The licence manager must exist before the alert mailer, which receives it. It
             // must also exist before the version settings are saved into it.
             this.licenseManager = new Licensing.LicenseManager(this.sSharePath, traceSource);
-            this.alertDispatcher = new Alerts.AlertDispatcher(this.licenseManager, traceSource);
+            this.alertMailer = new AlertMailing.AlertMailer(this.licenseManager, traceSource);
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0xfe8));
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x1022));
             string sService = this.GetServiceInstallerVersion(Resources.ResourceStrings.GetString(0x1082));
@@ -332,7 +332,7 @@ namespace NortaRio
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x1206));
             this.jobFileProcessor = new JobFileProcessor(this.sSharePath, this.myJobManager, this.fileJobPublisher, traceSource, this.licenseManager);
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x122c));
-            this.statusAlertDispatcher = new AlertConfig.AlertDispatcher(this.sSharePath, this.alertDispatcher, traceSource);
+            this.statusAlertDispatcher = new AlertConfig.AlertDispatcher(this.sSharePath, this.alertMailer, traceSource);
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x125a));
             this.statusAlertDispatcher.Load();
             if (!this.fServiceStarted)
