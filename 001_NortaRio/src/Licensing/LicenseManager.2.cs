@@ -368,9 +368,9 @@ namespace Licensing
 			{
 				// The match uses ordinal, case-sensitive string equality and returns the first
 				// entry found. When nothing matches, the result is null.
-				if(((Models.RegistrationEntry)(entry)).dim5MsRnu==key)
+				if(entry.Key==key)
 				{
-					return (Models.RegistrationEntry)entry;
+					return entry;
 				}
 			
 			}
