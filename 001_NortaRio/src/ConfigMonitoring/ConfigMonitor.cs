@@ -19,7 +19,7 @@ namespace ConfigMonitoring
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ConfigMonitor(string basePath, AlertMailing.AlertMailer mailer, System.Diagnostics.TraceSource traceSource)
         {
-            configPath = basePath + l5034KoZETNCtQqsXE.StringTable.Get(12678);
+            configPath = basePath + Resources.StringTable.Get(12678);
             entries = new ArrayList();
             notifier = mailer;
             trace = traceSource;
@@ -44,8 +44,8 @@ namespace ConfigMonitoring
             catch (System.Exception ex)
             {
                 trace.TraceEvent(TraceEventType.Error, 1,
-                    l5034KoZETNCtQqsXE.StringTable.Get(12722) +
-                    configPath + l5034KoZETNCtQqsXE.StringTable.Get(12762) + ex.Message);
+                    Resources.StringTable.Get(12722) +
+                    configPath + Resources.StringTable.Get(12762) + ex.Message);
                 // On a read or parse failure the previous entries are kept, so alerts still go to
                 // the last good recipient list.
                 return;
@@ -58,16 +58,16 @@ namespace ConfigMonitoring
 
                 XmlNode listNode, sectionNode;
 
-                sectionNode = root.SelectSingleNode(l5034KoZETNCtQqsXE.StringTable.Get(12782));
+                sectionNode = root.SelectSingleNode(Resources.StringTable.Get(12782));
                 if (sectionNode == null)
                 {
                     // The created section exists only in memory; nothing here saves it back to the
                     // file.
-                    sectionNode = document.CreateElement(l5034KoZETNCtQqsXE.StringTable.Get(12828));
+                    sectionNode = document.CreateElement(Resources.StringTable.Get(12828));
                     root.AppendChild(sectionNode);
                 }
 
-                listNode = sectionNode.SelectSingleNode(l5034KoZETNCtQqsXE.StringTable.Get(12874));
+                listNode = sectionNode.SelectSingleNode(Resources.StringTable.Get(12874));
                 if (listNode != null)
                 {
                     // Cleared only when the list element exists; if the file loads but has no
