@@ -85,18 +85,18 @@ namespace NortaRio
                 // The two template files are copied from the install folder only when absent, so
                 // copies already in the share are never overwritten. Any failure in this block is
                 // swallowed and construction continues.
-                string str = this.sSharePath + Resources.ResourceStrings.GetString(0x90a);
-                string str2 = this.sSharePath + Resources.ResourceStrings.GetString(0x93a);
+                string firstCopy = this.sSharePath + Resources.ResourceStrings.GetString(0x90a);
+                string secondCopy = this.sSharePath + Resources.ResourceStrings.GetString(0x93a);
                 string fullyQualifiedName = typeof(NortaRio).Module.FullyQualifiedName;
-                string str4 = Path.GetDirectoryName(fullyQualifiedName) + Resources.ResourceStrings.GetString(0x966);
-                string str5 = Path.GetDirectoryName(fullyQualifiedName) + Resources.ResourceStrings.GetString(0x996);
-                if (!File.Exists(str))
+                string firstTemplate = Path.GetDirectoryName(fullyQualifiedName) + Resources.ResourceStrings.GetString(0x966);
+                string secondTemplate = Path.GetDirectoryName(fullyQualifiedName) + Resources.ResourceStrings.GetString(0x996);
+                if (!File.Exists(firstCopy))
                 {
-                    File.Copy(str4, str);
+                    File.Copy(firstTemplate, firstCopy);
                 }
-                if (!File.Exists(str2))
+                if (!File.Exists(secondCopy))
                 {
-                    File.Copy(str5, str2);
+                    File.Copy(secondTemplate, secondCopy);
                 }
             }
             catch
@@ -130,55 +130,54 @@ namespace NortaRio
         /// </summary>
         private void MonitorDevices()
         {
-            int num = 0;
+            int events = 0;
             traceSource.TraceEvent(TraceEventType.Verbose, 1, Resources.ResourceStrings.GetString(0xa60));
-            bool flag = true;
+            bool firstPass = true;
             int num2 = 0x708;
             while (true)
             {
-                if (flag)
+                if (firstPass)
                 {
-                    // The first pass waits 10 s (0x2710 ms) before doing any work.
-                    Thread.Sleep(0x2710);
+                    // The first pass waits 10 s before doing any work.
+                    Thread.Sleep(10000);
                 }
-                // The flag is true only on the first pass.
-                this.fileJobPublisher.CleanFolder(flag, this.licenseManager.UsageCount);
-                if (flag)
+                this.fileJobPublisher.CleanFolder(firstPass, this.licenseManager.UsageCount);
+                if (firstPass)
                 {
-                    flag = false;
+                    firstPass = false;
                 }
                 this.jobFileProcessor.ProcessJobs();
                 ArrayList list = this.deviceStatusReader.GetAllCodes();
                 if (list != null)
                 {
-                    foreach (uint num3 in list)
+                    foreach (uint code in list)
                     {
-                        string mediaPath = this.deviceStatusReader.GetMessageText(num3);
-                        DeviceSettings p = this.licenseManager.FindEntry(mediaPath);
+                        string mediaPath = this.deviceStatusReader.GetMessageText(code);
+                        DeviceSettings settings = this.licenseManager.FindEntry(mediaPath);
                         // GetStatusEvents returns a bit set; zero means no alert for this device.
-                        if ((num = this.deviceStatusReader.GetStatusEvents(num3, this.licenseManager, p)) != 0)
+                        if ((events = this.deviceStatusReader.GetStatusEvents(code, this.licenseManager, settings)) != 0)
                         {
-                            traceSource.TraceEvent(TraceEventType.Verbose, 1, Resources.ResourceStrings.GetString(0xac8) + num);
+                            traceSource.TraceEvent(TraceEventType.Verbose, 1, Resources.ResourceStrings.GetString(0xac8) + events);
                             // The dispatcher's lock is held across every notification for one
                             // device. Each bit is tested on its own, so one device can raise
                             // several alerts in a single pass.
                             lock (this.statusAlertDispatcher)
                             {
-                                if ((num & Convert.ToUInt16(StatusEvents.EVENT_BINLOW)) != 0)
+                                if ((events & Convert.ToUInt16(StatusEvents.EVENT_BINLOW)) != 0)
                                 {
-                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_BINLOW, Resources.ResourceStrings.GetString(0xafa) + Environment.MachineName, Resources.ResourceStrings.GetString(0xb22) + this.licenseManager.MaxAttempts.ToString() + Resources.ResourceStrings.GetString(0xb6a) + this.deviceStatusReader.GetMessageText(num3));
+                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_BINLOW, Resources.ResourceStrings.GetString(0xafa) + Environment.MachineName, Resources.ResourceStrings.GetString(0xb22) + this.licenseManager.MaxAttempts.ToString() + Resources.ResourceStrings.GetString(0xb6a) + this.deviceStatusReader.GetMessageText(code));
                                 }
-                                if ((num & Convert.ToUInt16(StatusEvents.EVENT_BLACKCARTLOW)) != 0)
+                                if ((events & Convert.ToUInt16(StatusEvents.EVENT_BLACKCARTLOW)) != 0)
                                 {
-                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_BLACKCARTLOW, Resources.ResourceStrings.GetString(0xb82) + Environment.MachineName, Resources.ResourceStrings.GetString(0xbb4) + this.licenseManager.CheckIntervalMinutes.ToString() + Resources.ResourceStrings.GetString(0xbfa) + this.deviceStatusReader.GetMessageText(num3));
+                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_BLACKCARTLOW, Resources.ResourceStrings.GetString(0xb82) + Environment.MachineName, Resources.ResourceStrings.GetString(0xbb4) + this.licenseManager.CheckIntervalMinutes.ToString() + Resources.ResourceStrings.GetString(0xbfa) + this.deviceStatusReader.GetMessageText(code));
                                 }
-                                if ((num & Convert.ToUInt16(StatusEvents.EVENT_COLORCARTLOW)) != 0)
+                                if ((events & Convert.ToUInt16(StatusEvents.EVENT_COLORCARTLOW)) != 0)
                                 {
-                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_COLORCARTLOW, Resources.ResourceStrings.GetString(0xc12) + Environment.MachineName, Resources.ResourceStrings.GetString(0xc44) + this.licenseManager.CheckIntervalMinutes.ToString() + Resources.ResourceStrings.GetString(0xc8a) + this.deviceStatusReader.GetMessageText(num3));
+                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_COLORCARTLOW, Resources.ResourceStrings.GetString(0xc12) + Environment.MachineName, Resources.ResourceStrings.GetString(0xc44) + this.licenseManager.CheckIntervalMinutes.ToString() + Resources.ResourceStrings.GetString(0xc8a) + this.deviceStatusReader.GetMessageText(code));
                                 }
-                                if ((num & Convert.ToUInt16(StatusEvents.EVENT_SYSTEMERROR)) != 0)
+                                if ((events & Convert.ToUInt16(StatusEvents.EVENT_SYSTEMERROR)) != 0)
                                 {
-                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_SYSTEMERROR, Resources.ResourceStrings.GetString(0xca2) + Environment.MachineName, Resources.ResourceStrings.GetString(0xcc6) + this.deviceStatusReader.LastMessage + Resources.ResourceStrings.GetString(0xce8) + this.deviceStatusReader.StatusCode.ToString() + Resources.ResourceStrings.GetString(0xcee) + this.deviceStatusReader.GetMessageText(num3));
+                                    this.statusAlertDispatcher.Notify(StatusEvents.EVENT_SYSTEMERROR, Resources.ResourceStrings.GetString(0xca2) + Environment.MachineName, Resources.ResourceStrings.GetString(0xcc6) + this.deviceStatusReader.LastMessage + Resources.ResourceStrings.GetString(0xce8) + this.deviceStatusReader.StatusCode.ToString() + Resources.ResourceStrings.GetString(0xcee) + this.deviceStatusReader.GetMessageText(code));
                                 }
                             }
                         }
@@ -193,8 +192,8 @@ namespace NortaRio
                     this.licenseManager.CheckLicense();
                     num2 = 0x3e8;
                 }
-                // 2 s (0x7d0 ms) between passes, plus however long the work took.
-                Thread.Sleep(0x7d0);
+                // 2 s between passes, plus however long the work took.
+                Thread.Sleep(2000);
             }
         }
 
@@ -279,7 +278,7 @@ namespace NortaRio
         [STAThread]
         protected void StartFenroLin()
         {
-            uint num2 = 0;
+            uint result = 0;
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0xf0a));
             this.myJobManager = new JobManager();
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0xf36) + this.sSharePath);
@@ -287,12 +286,12 @@ namespace NortaRio
             // the next Initialize starts from a terminated manager.
             while (true)
             {
-                num2 = this.myJobManager.Initialize(this.sSharePath, Resources.ResourceStrings.GetString(0xf76), Resources.ResourceStrings.GetString(0xfa0), true);
+                result = this.myJobManager.Initialize(this.sSharePath, Resources.ResourceStrings.GetString(0xf76), Resources.ResourceStrings.GetString(0xfa0), true);
                 this.myJobManager.Init2(Resources.ResourceStrings.GetString(0xfaa), 0);
-                if (num2 != 0)
+                if (result != 0)
                 {
                     this.myJobManager.Terminate();
-                    Thread.Sleep(0x7d0);
+                    Thread.Sleep(2000);
                     continue;
                 }
                 traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0xfb6));
@@ -304,16 +303,16 @@ namespace NortaRio
             this.alertMailer = new AlertMailing.AlertMailer(this.licenseManager, traceSource);
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0xfe8));
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x1022));
-            string sService = this.GetServiceInstallerVersion(Resources.ResourceStrings.GetString(0x1082));
-            if (!string.IsNullOrEmpty(sService))
+            string sServiceVersion = this.GetServiceInstallerVersion(Resources.ResourceStrings.GetString(0x1082));
+            if (!string.IsNullOrEmpty(sServiceVersion))
             {
-                this.licenseManager.SaveSetting(Resources.ResourceStrings.GetString(0x10aa), sService);
+                this.licenseManager.SaveSetting(Resources.ResourceStrings.GetString(0x10aa), sServiceVersion);
             }
             traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x10dc));
-            sService = this.GetServiceInstallerVersion(Resources.ResourceStrings.GetString(0x1136));
-            if (!string.IsNullOrEmpty(sService))
+            sServiceVersion = this.GetServiceInstallerVersion(Resources.ResourceStrings.GetString(0x1136));
+            if (!string.IsNullOrEmpty(sServiceVersion))
             {
-                this.licenseManager.SaveSetting(Resources.ResourceStrings.GetString(0x1158), sService);
+                this.licenseManager.SaveSetting(Resources.ResourceStrings.GetString(0x1158), sServiceVersion);
             }
             this.licenseManager.UpdateUsageCount(true);
             this.licenseManager.RecordDiskSpace();
@@ -338,8 +337,7 @@ namespace NortaRio
             if (!this.fServiceStarted)
             {
                 traceSource.TraceEvent(TraceEventType.Critical, 1, Resources.ResourceStrings.GetString(0x1284));
-                Exception exception = new Exception(Resources.ResourceStrings.GetString(0x1316));
-                throw exception;
+                throw new Exception(Resources.ResourceStrings.GetString(0x1316));
             }
             // As a background thread, the monitor does not keep the process alive after the
             // service stops.
@@ -356,16 +354,16 @@ namespace NortaRio
         /// </summary>
         public void ClearAppWarning()
         {
-            foreach (uint num in this.deviceStatusReader.GetAllCodes())
+            foreach (uint code in this.deviceStatusReader.GetAllCodes())
             {
-                string str = this.deviceStatusReader.GetMessageText(num);
+                string mediaPath = this.deviceStatusReader.GetMessageText(code);
                 uint medaPathId = 0;
                 uint framework = 0;
-                this.deviceStatusReader.ReadCounters(str, ref medaPathId, ref framework);
+                this.deviceStatusReader.ReadCounters(mediaPath, ref medaPathId, ref framework);
                 if ((framework == 8) || (framework == 9) || (framework == 10))
                 {
                     string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Resources.ResourceStrings.GetString(0x1340);
-                    path = path + Resources.ResourceStrings.GetString(0x135c) + str + Resources.ResourceStrings.GetString(0x1398);
+                    path = path + Resources.ResourceStrings.GetString(0x135c) + mediaPath + Resources.ResourceStrings.GetString(0x1398);
                     WritePrivateProfileString(Resources.ResourceStrings.GetString(0x13a4), Resources.ResourceStrings.GetString(0x13b8), Resources.ResourceStrings.GetString(0x13d2), path);
                 }
             }
@@ -377,11 +375,11 @@ namespace NortaRio
         /// </summary>
         public void SetupBinSelection()
         {
-            uint num = 0;
+            uint framework = 0;
             uint panel = 0;
-            foreach (uint num3 in this.deviceStatusReader.GetAllCodes())
+            foreach (uint code in this.deviceStatusReader.GetAllCodes())
             {
-                string pszMedia = this.deviceStatusReader.GetMessageText(num3);
+                string pszMedia = this.deviceStatusReader.GetMessageText(code);
                 // A new device is added and the configuration reloaded, so the FindEntry call
                 // below can find it.
                 if (!this.licenseManager.IsListed(pszMedia))
@@ -389,24 +387,24 @@ namespace NortaRio
                     this.licenseManager.AddEntry(pszMedia);
                     this.licenseManager.LoadConfiguration();
                 }
-                DeviceSettings k = this.licenseManager.FindEntry(pszMedia);
-                this.deviceStatusReader.ReadCounters(pszMedia, ref panel, ref num);
+                DeviceSettings settings = this.licenseManager.FindEntry(pszMedia);
+                this.deviceStatusReader.ReadCounters(pszMedia, ref panel, ref framework);
                 JobManager.JM_BinSelection selection = new JobManager.JM_BinSelection();
                 // With UseProxy set, bin selection is enabled using the two ports as left and
                 // right bin types, and robot options are left untouched. Otherwise only robot
                 // options are set: 1 when AutoStart is set, else 0.
-                if (k.UseProxy)
+                if (settings.UseProxy)
                 {
-                    traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x13d8) + k.FirstPort.ToString() + Resources.ResourceStrings.GetString(0x1412) + k.SecondPort.ToString());
+                    traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x13d8) + settings.FirstPort.ToString() + Resources.ResourceStrings.GetString(0x1412) + settings.SecondPort.ToString());
                     selection.fEnabled = 1;
-                    selection.nLeftBinType = k.FirstPort;
-                    selection.nRightBinType = k.SecondPort;
+                    selection.nLeftBinType = settings.FirstPort;
+                    selection.nRightBinType = settings.SecondPort;
                     this.myJobManager.SetBinSelection(panel, ref selection);
                     continue;
                 }
                 traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x1424));
                 selection.fEnabled = 0;
-                if (k.AutoStart)
+                if (settings.AutoStart)
                 {
                     traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x1454));
                     this.myJobManager.SetRobotOptions(panel, 1);
@@ -459,7 +457,7 @@ namespace NortaRio
                 FileInfo info = new FileInfo(this.fileName);
                 // Integer division: truncation starts once the length reaches 1025 × 1024 =
                 // 1,049,600 bytes.
-                if ((info.Length/1024) > 0x400L)
+                if ((info.Length/1024) > 1024)
                 {
                     // The base writer is closed first, so the file can be reopened with Create,
                     // which empties it.
