@@ -21,7 +21,7 @@ namespace Config
         public XmlSettings(TraceSource source)
         {
             // The default is 99 retries when the file gives none.
-            this.RetryLimit = 0x63;
+            this.RetryLimit = 99;
             this.ServerName = "";
             this.SharePathOverride = "";
             this.PortNumber = 0;

@@ -166,11 +166,11 @@ namespace DeviceStatus
                 {
                     value = Convert.ToUInt32(node.InnerText);
 
-                    // A system error fires only when the code is nonzero, not 15, and different
-                    // from the previous code. StatusCode is always updated, so a repeated code
-                    // fires once. Example: 0→5 fires, 5→5 does not, 5→15 does not, 15→5 fires
-                    // again.
-                    if (value != 0 && value != StatusCode && value != 15)
+                    // A system error fires only when the code is nonzero, not SYSTEM_NOTRESPONDING
+                    // (15), and different from the previous code. StatusCode is always updated, so a
+                    // repeated code fires once. Example: 0→5 fires, 5→5 does not, 5→15 does not, 15→5
+                    // fires again.
+                    if (value != 0 && value != StatusCode && value != (uint)NortaRio.REMO_ERROR_CODE.SYSTEM_NOTRESPONDING)
                     {
                         events |= Convert.ToUInt16(NortaRio.StatusEvents.EVENT_SYSTEMERROR);
                     }

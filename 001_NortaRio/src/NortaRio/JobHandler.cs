@@ -273,7 +273,7 @@ namespace NortaRio
                 if (mySettings.fKisokModeEnabled)
                 {
                     trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, "Setting Kiosk Mode for this job");
-                    myJobManager.SetRobotOptions(dwRobotID, 1);
+                    myJobManager.SetRobotOptions(dwRobotID, (uint)REMO_ROBOT_OPTION.ROBOT_KIOSKMODE);
                 }
                 else
                 {

@@ -392,7 +392,7 @@ namespace NortaRio
                 JobManager.JM_BinSelection selection = new JobManager.JM_BinSelection();
                 // With UseProxy set, bin selection is enabled using the two ports as left and
                 // right bin types, and robot options are left untouched. Otherwise only robot
-                // options are set: 1 when AutoStart is set, else 0.
+                // options are set: kiosk mode when AutoStart is set, else 0.
                 if (settings.UseProxy)
                 {
                     traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x13d8) + settings.FirstPort.ToString() + Resources.ResourceStrings.GetString(0x1412) + settings.SecondPort.ToString());
@@ -407,7 +407,7 @@ namespace NortaRio
                 if (settings.AutoStart)
                 {
                     traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x1454));
-                    this.myJobManager.SetRobotOptions(panel, 1);
+                    this.myJobManager.SetRobotOptions(panel, (uint)REMO_ROBOT_OPTION.ROBOT_KIOSKMODE);
                     continue;
                 }
                 traceSource.TraceEvent(TraceEventType.Information, 1, Resources.ResourceStrings.GetString(0x147c));

@@ -18,7 +18,7 @@ namespace NortaRio
 
         public PTMessage(TraceSource traceIn)
         {
-            dwMessageType = 99;
+            dwMessageType = (uint)MessageTypes.MSG_NONE;
             sClient = "";
             sJob = "";
             dwParam = 0;

@@ -155,9 +155,10 @@ namespace PrinterData
             if (node != null)
             {
                 uint_val = Convert.ToUInt32(node.InnerText);
-                // An event of 0 or 0xF never alerts. A value equal to the previous reading also
-                // does not alert again, so a persistent error is reported once until it changes.
-                if (uint_val != 0 && uint_val != LastSystemEvent && uint_val != 0xf)
+                // An event of 0 or SYSTEM_NOTRESPONDING never alerts. A value equal to the previous
+                // reading also does not alert again, so a persistent error is reported once until it
+                // changes.
+                if (uint_val != 0 && uint_val != LastSystemEvent && uint_val != (uint)NortaRio.REMO_ERROR_CODE.SYSTEM_NOTRESPONDING)
                 {
                     ret_val |= Convert.ToUInt16(NortaRio.StatusEvents.EVENT_SYSTEMERROR);
                 }

@@ -264,12 +264,12 @@ namespace Publishing.FileMaintenance
                 TraceLog.TraceEvent(TraceEventType.Information, 1, "APD Failsafe");
                 pData.fEnabled = 0;
 
-                // Without UseProxy, only the robot option is set: 1 when AutoStart is on,
+                // Without UseProxy, only the robot option is set: kiosk mode when AutoStart is on,
                 // otherwise 0.
                 if (fVars.AutoStart)
                 {
                     TraceLog.TraceEvent(TraceEventType.Information, 1, "Fail on safe");
-                    Jobs.SetRobotOptions(jobID, 1);
+                    Jobs.SetRobotOptions(jobID, (uint)NortaRio.REMO_ROBOT_OPTION.ROBOT_KIOSKMODE);
                     return;
                 }
                     
