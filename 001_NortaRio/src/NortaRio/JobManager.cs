@@ -262,9 +262,7 @@ namespace NortaRio
         {
             // STAThread takes effect only on a program entry point. Putting it on this method does
             // not change the calling thread's apartment.
-            UInt32 dwResult;
-            dwResult = (uint)JM_Init2(sValue, dwValue);
-            return dwResult;
+            return JM_Init2(sValue, dwValue);
         }
 
         /// <summary>
@@ -286,11 +284,11 @@ namespace NortaRio
             {
                 if (fUseJPCallback)
                 {
-                   dwResult = (uint)JM_Initialize(sPath, sAppName, sAppVersion, 1);
+                   dwResult = JM_Initialize(sPath, sAppName, sAppVersion, 1);
                 }
                 else
                 {
-                   dwResult = (uint)JM_Initialize(sPath, sAppName, sAppVersion, 0);
+                   dwResult = JM_Initialize(sPath, sAppName, sAppVersion, 0);
                 }
             }
             catch (Exception)
@@ -306,10 +304,8 @@ namespace NortaRio
         /// <returns></returns>
         public uint Terminate()
         {
-            UInt32 dwResult;
             // Return code from the library's cleanup, forwarded to the caller unchanged.
-            dwResult = (uint)JM_Terminate();
-            return dwResult;
+            return JM_Terminate();
         }
 
         /// <summary>
@@ -322,7 +318,7 @@ namespace NortaRio
            UInt32 dwResult;
            // The native side fills a buffer of MAX_PATH characters, copied back into sFile.
            StringBuilder sbFile = new StringBuilder(260);
-           dwResult = (uint)JM_GetStatusFile(sbFile);
+           dwResult = JM_GetStatusFile(sbFile);
            sFile = sbFile.ToString();
            return dwResult;
         }
@@ -335,11 +331,9 @@ namespace NortaRio
         /// <returns></returns>
         public uint SystemAction(uint robotID, uint mySysAction)
         {
-            UInt32 dwResult;
             // The action code goes to the native side unchecked. Its meaning is defined only
             // there.
-            dwResult = (uint)JM_RobotSystemAction(robotID, mySysAction);
-            return dwResult;
+            return JM_RobotSystemAction(robotID, mySysAction);
         }
 
         /// <summary>
@@ -354,7 +348,7 @@ namespace NortaRio
             // dwJobID starts at 0 and is copied to JobID even when the call fails. If the native
             // side does not write it, the caller sees 0.
             UInt32 dwResult, dwJobID = 0;
-            dwResult = (uint)JM_NewJob(sPath, ref dwJobID);
+            dwResult = JM_NewJob(sPath, ref dwJobID);
             JobID = dwJobID;
             return dwResult;
         }
@@ -368,9 +362,7 @@ namespace NortaRio
         /// <returns></returns>
         public uint GetDiscInfo(uint hRobotID, uint dwDriveID, uint dwDetail)
         {
-            uint dwRet = 0;
-            dwRet = (uint)JM_GetDiscInfo(hRobotID, dwDriveID, dwDetail);
-            return dwRet;
+            return JM_GetDiscInfo(hRobotID, dwDriveID, dwDetail);
         }
 
         /// <summary>
@@ -381,10 +373,8 @@ namespace NortaRio
         /// <returns></returns>
         public uint OpenCloseDrive(uint dwDriveID, uint dwOpenClose, bool fWaitToReturn)
         {
-            uint dwRet;
             // Pass PTJobMgrDrv values cast to uint. fWaitToReturn is marshalled as a 4-byte BOOL.
-            dwRet = (uint)JM_OpenCloseDrive(dwDriveID, dwOpenClose, fWaitToReturn);
-            return dwRet;
+            return JM_OpenCloseDrive(dwDriveID, dwOpenClose, fWaitToReturn);
         }
 
         /// <summary>
@@ -394,9 +384,7 @@ namespace NortaRio
         /// <returns></returns>
         public uint PauseJob(uint dwJobID)
         {
-            uint dwRet;
-            dwRet = (uint)JM_PauseJob(dwJobID);
-            return dwRet;
+            return JM_PauseJob(dwJobID);
         }
 
         /// <summary>
@@ -407,9 +395,7 @@ namespace NortaRio
         /// <returns></returns>
         public uint CancelJob(uint hRobotID, uint dwJobID)
         {
-            uint dwRet;
-            dwRet = (uint)JM_CancelJob(hRobotID, dwJobID);
-            return dwRet;
+            return JM_CancelJob(hRobotID, dwJobID);
         }
 
         /// <summary>
@@ -419,9 +405,7 @@ namespace NortaRio
         /// <returns></returns>
         public uint SetLanguage(uint dwLanguage)
         {
-           uint dwRet;
-           dwRet = (uint)JM_SetLanguage(dwLanguage);
-           return dwRet;
+           return JM_SetLanguage(dwLanguage);
         }
 
         /// <summary>
@@ -432,11 +416,9 @@ namespace NortaRio
         /// <returns></returns>
         public uint PromoteJob(uint dwJobID, int nMoveUpDown)
         {
-            uint dwRet;
             // nMoveUpDown is signed, so both its sign and its size reach the native call
             // unchanged.
-            dwRet = (uint) JM_PromoteJob(dwJobID, nMoveUpDown);
-            return dwRet;
+            return JM_PromoteJob(dwJobID, nMoveUpDown);
         }
 
         /// <summary>
@@ -447,11 +429,9 @@ namespace NortaRio
         /// <returns></returns>
         public uint ValidateAudio(string sFile, ref uint nSectors)
         {
-            uint dwRet;
             // nSectors is passed by reference, so the native call can write a value back into the
             // caller's variable.
-            dwRet = (uint)JM_ValidateAudio(sFile, ref nSectors);
-            return dwRet;
+            return JM_ValidateAudio(sFile, ref nSectors);
         }
 
         /// <summary>
@@ -462,12 +442,10 @@ namespace NortaRio
         /// <returns></returns>
         public uint GetImageInfo(string sFile, ref ImageInfo ImgInfo)
         {
-            uint dwRet = 0;
             // The declaration has no CharSet, but MarshalAs LPWStr on the path still sends it as
             // UTF-16. ImgInfo is passed as a pointer to the 20-byte structure for the native side
             // to fill.
-            dwRet = (uint)JM_GetImageInfo(sFile, ref ImgInfo);
-            return dwRet;
+            return JM_GetImageInfo(sFile, ref ImgInfo);
         }
 
         /// <summary>
@@ -478,10 +456,8 @@ namespace NortaRio
         /// <returns></returns>
         public uint GetRobotOptions(uint hRobotID, ref uint dwOption)
         {
-            uint dwRet = 0;
             // dwOption is passed by reference and receives the options the native side reports.
-            dwRet = (uint)JM_GetRobotOptions(hRobotID, ref dwOption);
-            return dwRet;
+            return JM_GetRobotOptions(hRobotID, ref dwOption);
         }
 
         /// <summary>
@@ -492,9 +468,7 @@ namespace NortaRio
         /// <returns></returns>
         public uint SetRobotOptions(uint hRobotID, uint dwOption)
         {
-            uint dwRet = 0;
-            dwRet = (uint)JM_SetRobotOptions(hRobotID, dwOption);
-            return dwRet;
+            return JM_SetRobotOptions(hRobotID, dwOption);
         }
 
         /// <summary>
@@ -505,11 +479,9 @@ namespace NortaRio
         /// <returns></returns>
         public uint SetBinSelection(uint hRobotID, ref JM_BinSelection binSelection)
         {
-            uint dwRet = 0;
             // Only the structure reaches the native call, passed as a pointer to the 16-byte
             // layout.
-            dwRet = (uint)JM_SetBinSelection(ref binSelection);
-            return dwRet;
+            return JM_SetBinSelection(ref binSelection);
         }
 
         /// <summary>
@@ -520,11 +492,9 @@ namespace NortaRio
         /// <returns></returns>
         public uint GetBinSelection(uint hRobotID, ref JM_BinSelection binSelection)
         {
-            uint dwRet = 0;
             // The structure is passed by reference so the native side can fill in the current
             // selection.
-            dwRet = (uint)JM_GetBinSelection(ref binSelection);
-            return dwRet;
+            return JM_GetBinSelection(ref binSelection);
         }
     }//END OF JobManager
 

@@ -33,8 +33,7 @@ namespace NortaRio
                 if ((myInfo.Length / 1024) > 1024)
                 {
                     this.Close();
-                    FileStream file2 = myInfo.Open(FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-                    file2.Close();
+                    myInfo.Open(FileMode.Create, FileAccess.Write, FileShare.ReadWrite).Close();
                 }
                 base.WriteLine(message);
             }
@@ -191,8 +190,7 @@ namespace NortaRio
             if (!fServiceStarted)
             {
                 trace.TraceEvent(TraceEventType.Critical, (int)(EventIds.LOGEVENT_MAINTHREAD), "########   Unable to start NortaRio: Invalid Robot  ########");
-                Exception myException = new Exception("Invalid Robot Found");
-                throw myException;
+                throw new Exception("Invalid Robot Found");
             }
 
             JobsThread = new System.Threading.Thread(new System.Threading.ThreadStart(JobsThreadFtn));

@@ -163,7 +163,7 @@ namespace NortaRio
                 }
 
                 // binStatus.xml
-                sFile = sTempFolder + @"PT\binstatus.xml"; ;
+                sFile = sTempFolder + @"PT\binstatus.xml";
                 info = new System.IO.FileInfo(sFile);
 
                 if (info != null && info.Exists)
