@@ -44,8 +44,8 @@ namespace NortaRio
         {
             string sDrive = null;
             IntPtr bufPtr = IntPtr.Zero;
-            int test = NetShareGetInfo(Environment.MachineName, sShare, 2, ref bufPtr);
-            if (test == Convert.ToInt16(NetError.NERR_Success))
+            int retValue = NetShareGetInfo(Environment.MachineName, sShare, 2, ref bufPtr);
+            if (retValue == Convert.ToInt16(NetError.NERR_Success))
             {
                 SHARE_INFO_502 si502_ = (SHARE_INFO_502)Marshal.PtrToStructure(bufPtr, typeof(SHARE_INFO_502));
                 sDrive = si502_.shi502_path;

@@ -152,15 +152,15 @@ namespace Publishing.FileMaintenance
             // FileShare.ReadWrite lets another process keep the ticket open for writing while it
             // is read here. A missing file throws here, before the try, and the exception reaches
             // the caller.
-            FileStream File = new FileStream(docPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            FileStream inFile = new FileStream(docPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             try
             {
-                XMLDOC.Load(File);
-                File.Close();
+                XMLDOC.Load(inFile);
+                inFile.Close();
             }
             catch (Exception e)
             {
-                File.Close();
+                inFile.Close();
                 TraceLog.TraceEvent(TraceEventType.Error, 1, "Can't load: " + docPath + " - " + e.Message);
                 return false;
             }
@@ -243,30 +243,30 @@ namespace Publishing.FileMaintenance
         {
             // Nothing is applied when the rule name has no entry.
             m_LicenseManager.LoadConfiguration();
-            var fVars = m_LicenseManager.FindEntry(ruleName);
-            if (fVars != null)
+            var settings = m_LicenseManager.FindEntry(ruleName);
+            if (settings != null)
             {
-                NortaRio.JobManager.JM_BinSelection pData = new NortaRio.JobManager.JM_BinSelection();
+                NortaRio.JobManager.JM_BinSelection binSelection = new NortaRio.JobManager.JM_BinSelection();
 
                 // UseProxy takes priority. Bin selection is enabled with the two port values, and
                 // robot options are not touched.
-                if (fVars.UseProxy)
+                if (settings.UseProxy)
                 {
-                    TraceLog.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, "\tAssocode: " + fVars.FirstPort.ToString() + ", Dissoccode: " + fVars.SecondPort.ToString());
-                    pData.fEnabled = 1;
-                    pData.nLeftBinType = fVars.FirstPort;
-                    pData.nRightBinType = fVars.SecondPort;
+                    TraceLog.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, "\tAssocode: " + settings.FirstPort.ToString() + ", Dissoccode: " + settings.SecondPort.ToString());
+                    binSelection.fEnabled = 1;
+                    binSelection.nLeftBinType = settings.FirstPort;
+                    binSelection.nRightBinType = settings.SecondPort;
 
-                    Jobs.SetBinSelection(jobID, ref pData);
+                    Jobs.SetBinSelection(jobID, ref binSelection);
                     return;
                 }
                     
                 TraceLog.TraceEvent(TraceEventType.Information, 1, "APD Failsafe");
-                pData.fEnabled = 0;
+                binSelection.fEnabled = 0;
 
                 // Without UseProxy, only the robot option is set: kiosk mode when AutoStart is on,
                 // otherwise 0.
-                if (fVars.AutoStart)
+                if (settings.AutoStart)
                 {
                     TraceLog.TraceEvent(TraceEventType.Information, 1, "Fail on safe");
                     Jobs.SetRobotOptions(jobID, (uint)NortaRio.REMO_ROBOT_OPTION.ROBOT_KIOSKMODE);
@@ -296,16 +296,16 @@ namespace Publishing.FileMaintenance
             bool StackCopies = false;
             Validator.Load();
             m_LicenseManager.LoadConfiguration();
-            FileStream File = new FileStream(docPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            FileStream inFile = new FileStream(docPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
             try
             {
-                XMLDoc.Load(File);
-                File.Close();
+                XMLDoc.Load(inFile);
+                inFile.Close();
             }
             catch (System.Exception e)
             {
-                File.Close();
+                inFile.Close();
                 TraceLog.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, "Can't Load: " + docPath + " - " + e.Message);
                 return false;
             }
@@ -372,9 +372,9 @@ namespace Publishing.FileMaintenance
             {
                 // Only the first line is kept. "T2\r\nmore" gives "T2", while a lone "\n" is not
                 // split.
-                string[] thatrange = { "\r\n" };
-                String[] separarate = node.InnerText.Split(thatrange, System.StringSplitOptions.None);
-                thisBinType = separarate[0];
+                string[] separators = { "\r\n" };
+                String[] lines = node.InnerText.Split(separators, System.StringSplitOptions.None);
+                thisBinType = lines[0];
             }
 
             // Job options are applied only when both a nonzero Jobid and a BinType are present.
