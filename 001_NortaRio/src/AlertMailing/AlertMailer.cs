@@ -11,7 +11,7 @@ namespace AlertMailing
         public Licensing.LicenseManager Settings;
         public TraceSource Log;
         private uint messageCount;
-        private uint messagesPerRate;
+        private uint messagesPerUser;
         /// <summary>
         /// This starts at DateTime.MinValue, so the first SendMail call always passes the new-day
         /// check and logs a reset.
@@ -22,11 +22,11 @@ namespace AlertMailing
         {
             Settings = settings;
             Log = log;
-            messagesPerRate = 10;
+            messagesPerUser = 10;
             messageCount = 0;
         }
         
-        public void SendMail(string msg_to, string msg_subj, string msg_body, int rate_min)
+        public void SendMail(string msg_to, string msg_subj, string msg_body, int userCount)
         {
             DateTime cur_time = DateTime.Today;
             if (cur_time > lastResetDay)
@@ -36,12 +36,12 @@ namespace AlertMailing
                 lastResetDay = cur_time;
             }
 
-            // The cap is rate_min * 10, and a message is suppressed only once the count exceeds
-            // it. With rate_min = 1, eleven messages go out per day. With rate_min = 0, one
-            // message goes out. A negative rate_min suppresses every message.
-            if (messageCount > (rate_min * messagesPerRate))
+            // The cap is userCount * 10, and a message is suppressed only once the count exceeds
+            // it. With userCount = 1, eleven messages go out per day. With userCount = 0, one
+            // message goes out. A negative userCount suppresses every message.
+            if (messageCount > (userCount * messagesPerUser))
             {
-                Log.TraceEvent(TraceEventType.Information, 1, "Suppress sending mail, message count hit = " + (rate_min * messagesPerRate));
+                Log.TraceEvent(TraceEventType.Information, 1, "Suppress sending mail, message count hit = " + (userCount * messagesPerUser));
                 return;
             }
             // The count is raised before the send is attempted, so failed sends still count
