@@ -128,7 +128,7 @@ namespace NortaRio
             string sOrgServerName = @"\\" + System.Environment.MachineName + @"\";
             string[] strServerInfo;
             string sOrgSharePath;
-            string sServerName;
+            string sSharePath;
 
             XmlDocument xmlDoc = new XmlDocument();
             // With no resolver set, DTDs and external entities in client-supplied job files are
@@ -164,8 +164,8 @@ namespace NortaRio
                     strServerInfo = strtmp.Split('\\');
                     // Also get the shared jobs directory  name \\blahserver\SHARED_whatever
                     sOrgSharePath = sOrgServerName + "\\" + strServerInfo[0];
-                    sServerName = NetShare.GetSharePath(strServerInfo[0]);
-                    sNewJobName = sServerName + "\\" + sJobName.Remove(0, Math.Min(sOrgSharePath.Length, sJobName.Length));
+                    sSharePath = NetShare.GetSharePath(strServerInfo[0]);
+                    sNewJobName = sSharePath + "\\" + sJobName.Remove(0, Math.Min(sOrgSharePath.Length, sJobName.Length));
 
                     trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 4, "Updating " + jobName.InnerText + " to " + sNewJobName );
                     jobName.InnerText = sNewJobName; 
@@ -183,8 +183,8 @@ namespace NortaRio
                     strServerInfo = strtmp.Split('\\');
                     // Also get the shared jobs directory  name \\blahserver\SHARED_whatever
                     sOrgSharePath = sOrgServerName + "\\" + strServerInfo[0];
-                    sServerName = NetShare.GetSharePath(strServerInfo[0]);
-                    sNewJobName = sServerName + "\\" + sDiscFile.Remove(0, Math.Min(sOrgSharePath.Length, sDiscFile.Length));
+                    sSharePath = NetShare.GetSharePath(strServerInfo[0]);
+                    sNewJobName = sSharePath + "\\" + sDiscFile.Remove(0, Math.Min(sOrgSharePath.Length, sDiscFile.Length));
                     trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 4, "Updating " + jobName.InnerText + " to " + sNewJobName);
                     jobName.InnerText = sNewJobName;
                 }
@@ -204,8 +204,8 @@ namespace NortaRio
                         strServerInfo = strtmp.Split('\\');
                         // Also get the shared jobs directory  name \\blahserver\SHARED_whatever
                         sOrgSharePath = sOrgServerName + "\\" + strServerInfo[0];
-                        sServerName = NetShare.GetSharePath(strServerInfo[0]);
-                        sNewJobName = sServerName + "\\" + sDiscFile.Remove(0, Math.Min(sOrgSharePath.Length, sDiscFile.Length));
+                        sSharePath = NetShare.GetSharePath(strServerInfo[0]);
+                        sNewJobName = sSharePath + "\\" + sDiscFile.Remove(0, Math.Min(sOrgSharePath.Length, sDiscFile.Length));
                         trace.TraceEvent(System.Diagnostics.TraceEventType.Information, 4, "Updating " + jobName.ChildNodes[i].InnerText + " to " + sNewJobName);
                         jobName.ChildNodes[i].InnerText = sNewJobName;
                     }
